@@ -8,9 +8,6 @@ using System.Xml;
 using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
 using VVVV.PluginInterfaces.V2.EX9;
-using VVVV.Utils.Streams;
-using VVVV.Utils.VColor;
-using VVVV.Utils.VMath;
 
 using SlimDX;
 using SlimDX.Direct3D9;

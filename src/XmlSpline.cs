@@ -3,9 +3,6 @@ using System.ComponentModel.Composition;
 
 using VVVV.PluginInterfaces.V1;
 using VVVV.PluginInterfaces.V2;
-using VVVV.Utils.Streams;
-using VVVV.Utils.VColor;
-using VVVV.Utils.VMath;
 
 using SlimDX;
 
