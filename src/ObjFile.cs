@@ -235,11 +235,13 @@ namespace ObjFile
 							
 
 							
-							// OBJ indices are 1-based, hence the -1; totalVertices2 shifts them
-							// into this group's local range.
-							objMeshData.indices.Add(Convert.ToInt32(tris1[0]) - 1 - totalVertices2);
-							objMeshData.indices.Add(Convert.ToInt32(tris2[0]) - 1 - totalVertices2);
-							objMeshData.indices.Add(Convert.ToInt32(tris3[0]) - 1 - totalVertices2);
+							// OBJ indices are 1-based, hence the -1; the totals shift them into
+							// this group's local range. Each corner's index is the slot it is
+							// written to below: the '/' field of the largest list (v/vt/vn).
+							int[] totals = { totalVertices2, totalUvs2, totalNrms2 };
+							objMeshData.indices.Add(Convert.ToInt32(tris1[vnCorrect]) - 1 - totals[vnCorrect]);
+							objMeshData.indices.Add(Convert.ToInt32(tris2[vnCorrect]) - 1 - totals[vnCorrect]);
+							objMeshData.indices.Add(Convert.ToInt32(tris3[vnCorrect]) - 1 - totals[vnCorrect]);
 							
 							switch (vnCorrect)
 							{
@@ -272,19 +274,17 @@ namespace ObjFile
 									break;
 									
 								case 2:
-									// This branch reads a fourth '/' field and uses no group
-									// offsets.
-									objMeshData.vertices[Convert.ToInt32(tris1[3]) - 1] = vertices[Convert.ToInt32(tris1[0]) - 1];
-									objMeshData.vertices[Convert.ToInt32(tris2[3]) - 1] = vertices[Convert.ToInt32(tris2[0]) - 1];
-									objMeshData.vertices[Convert.ToInt32(tris3[3]) - 1] = vertices[Convert.ToInt32(tris3[0]) - 1];
+									objMeshData.vertices[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices2];
+									objMeshData.vertices[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices2];
+									objMeshData.vertices[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices2];
 									
-									objMeshData.texc[Convert.ToInt32(tris1[3]) - 1] = uvs[Convert.ToInt32(tris1[1]) - 1];
-									objMeshData.texc[Convert.ToInt32(tris2[3]) - 1] = uvs[Convert.ToInt32(tris2[1]) - 1];
-									objMeshData.texc[Convert.ToInt32(tris3[3]) - 1] = uvs[Convert.ToInt32(tris3[1]) - 1];
+									objMeshData.texc[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs2];
+									objMeshData.texc[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs2];
+									objMeshData.texc[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs2];
 									
-									objMeshData.normals[Convert.ToInt32(tris1[3]) - 1] = normals[Convert.ToInt32(tris1[2]) - 1];
-									objMeshData.normals[Convert.ToInt32(tris2[3]) - 1] = normals[Convert.ToInt32(tris2[2]) - 1];
-									objMeshData.normals[Convert.ToInt32(tris3[3]) - 1] = normals[Convert.ToInt32(tris3[2]) - 1];
+									objMeshData.normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2];
+									objMeshData.normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2];
+									objMeshData.normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2];
 									break;
 							}
 							// Counts faces in this group; it is the face index for the attribute
@@ -330,6 +330,8 @@ namespace ObjFile
 			bReader.Close();
 			fileStream.Close();
 			fileStream.Dispose();
+			// Makes the base class rebuild the mesh from the freshly filled objMeshDataList.
+			Reinitialize();
 
         }
 
