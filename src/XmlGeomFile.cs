@@ -201,8 +201,8 @@ namespace ObjFile
 				{
 					int nF = objIndCount / 3;
 					
-					// Every plain triangle gets its own one-face range; vOffs and fOffs end at the
-					// last triangle's values, e.g. 9 indices leave vOffs 6 and fOffs 2.
+					// Every plain triangle gets its own one-face range; vOffs and fOffs end past the
+					// last triangle, e.g. 9 indices leave vOffs 9 and fOffs 3.
 					for(int i = 0; i < nF; i++)
 					{
 						AttributeRange atrs = new AttributeRange();
@@ -211,8 +211,8 @@ namespace ObjFile
 						atrs.VertexCount = 3;
 						atrs.VertexStart = i*3;
 						
-						vOffs = i*3;
-						fOffs = i;
+						vOffs = i*3 + 3;
+						fOffs = i + 1;
 						
 						mshD.attrTable.Add(atrs);
 					}
@@ -228,15 +228,17 @@ namespace ObjFile
 					mshD.indices.Add(Convert.ToInt32(iEl.GetAttribute("i")));
 				}
 				
-        // Mixes an index count with the face offset from above, so face count depends on fOffs;
-        // with fOffs 0 it is all indices seen so far divided by three.
-        int nFaces = (mshD.indices.Count - fOffs) / 3;
+        // The group's faces are the indices added past the fOffs faces before it; the offsets then
+        // move past the group.
+        int nFaces = (mshD.indices.Count - fOffs * 3) / 3;
 				AttributeRange atrs = new AttributeRange();
 				atrs.FaceCount = nFaces;
 				atrs.FaceStart = fOffs;
 				atrs.VertexStart = vOffs;
 				atrs.VertexCount = nFaces * 3;
 				mshD.attrTable.Add(atrs);
+				vOffs += nFaces * 3;
+				fOffs += nFaces;
 			}
 			
 			// The mesh is queued only; it reaches Direct3D when CreateMesh runs after
