@@ -98,9 +98,8 @@ namespace ObjFile
 			
 			for (int i=0; i<packs; i++)
 			{
-				// The cast applies before the multiply, so with fewer than 30 lengths inde
-				// truncates to 0 and every entry points at index 0.
-				int inx = (int)inde * i;
+				// Entry i points at the length index at fraction i/30 of the list.
+				int inx = (int)(inde * i);
 				
 				indexes.Add(new PIndex(lens[inx], inx));
 			}
@@ -159,8 +158,8 @@ namespace ObjFile
 			Vector3 pStart = points[ind];
 			float ldist = ldiffs[ind];
 			
-			// lens[ind] is the cumulative length up to the end of segment ind, so pdelta is
-			// measured from there, not from the segment start.
+			// lens[ind] is the length at which point ind is reached, so pdelta is measured from
+			// the segment start.
 			float pdelta = (val - tstart) / ldist;
 			// A zero-length segment would divide by zero; the result is forced to the segment's
 			// end.
@@ -203,14 +202,14 @@ namespace ObjFile
 					float dZp = next.Z-p.Z;
 					
 					
-					// Segment length; lens collects the running sum, so its last entry is the
-					// total path length.
+					// Segment length; lens collects the length at which each point is reached,
+					// so the last point's entry is the total path length.
 					float l = Convert.ToSingle(Math.Sqrt(dXp*dXp+dYp*dYp+dZp*dZp));
 					ldiffs.Add(l);
 					
-					totalDuration += l;
-					
 					lens.Add(totalDuration);
+					
+					totalDuration += l;
 					
 					points.Add(p);
 				}
