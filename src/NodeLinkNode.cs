@@ -59,6 +59,7 @@ namespace ObjFile
 
         public void Evaluate(int SpreadMax)
         {
+            intLinkOut[0] = nodeLink;
         }
 
 
