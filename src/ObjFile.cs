@@ -180,6 +180,7 @@ namespace ObjFile
 						size = normals.Count;
 						vnCorrect = 2;
 					}
+					int[] totals = { totalVertices2, totalUvs2, totalNrms2 };
 					
 					
 					// Pre-sizes the per-group lists so face corners can be stored by index in any
@@ -238,7 +239,6 @@ namespace ObjFile
 							// OBJ indices are 1-based, hence the -1; the totals shift them into
 							// this group's local range. Each corner's index is the slot it is
 							// written to below: the '/' field of the largest list (v/vt/vn).
-							int[] totals = { totalVertices2, totalUvs2, totalNrms2 };
 							objMeshData.indices.Add(Convert.ToInt32(tris1[vnCorrect]) - 1 - totals[vnCorrect]);
 							objMeshData.indices.Add(Convert.ToInt32(tris2[vnCorrect]) - 1 - totals[vnCorrect]);
 							objMeshData.indices.Add(Convert.ToInt32(tris3[vnCorrect]) - 1 - totals[vnCorrect]);

@@ -29,7 +29,7 @@ namespace SlimDX
 		readonly byte[] buffer;
 		int position;
 
-		public DataStream(byte[] buffer) { this.buffer = buffer; }
+		internal DataStream(byte[] buffer) { this.buffer = buffer; }
 
 		public void Write<T>(T value) where T : struct
 		{
