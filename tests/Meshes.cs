@@ -17,6 +17,14 @@ namespace ObjFile.Tests
 			return path;
 		}
 
+		/// <summary>Creates a geometry node with its File pin set to a new file holding text.</summary>
+		public static PluginHost Load(System.Type nodeType, string extension, string text)
+		{
+			PluginHost host = new PluginHost(nodeType);
+			host.Set("File", WriteFile(extension, text));
+			return host;
+		}
+
 		static readonly Device device = new Device();
 
 		public static Mesh Get(PluginHost host)

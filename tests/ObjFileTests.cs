@@ -13,9 +13,7 @@ namespace ObjFile.Tests
 
 		static PluginHost Load(string obj)
 		{
-			PluginHost host = new PluginHost(typeof(ObjFile));
-			host.Set("File", Meshes.WriteFile(".obj", obj));
-			return host;
+			return Meshes.Load(typeof(ObjFile), ".obj", obj);
 		}
 
 		[Fact]

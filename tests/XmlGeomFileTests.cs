@@ -30,9 +30,7 @@ namespace ObjFile.Tests
 
 		static PluginHost Load(params string[] objects)
 		{
-			PluginHost host = new PluginHost(typeof(XmlGeomFile));
-			host.Set("File", Meshes.WriteFile(".xml", "<sc><chs>" + string.Concat(objects) + "</chs></sc>"));
-			return host;
+			return Meshes.Load(typeof(XmlGeomFile), ".xml", "<sc><chs>" + string.Concat(objects) + "</chs></sc>");
 		}
 
 		static PluginHost LoadScene()
