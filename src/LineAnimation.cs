@@ -179,9 +179,11 @@ namespace ObjFile
 		public void Evaluate(int SpreadMax)
 		{
 			
-			// The path is rebuilt only when the number of points changes; moving points while the
-			// count stays the same keeps the old path.
-			if (inPoints.SliceCount!=points.Count) {
+			// The path is rebuilt when the number of points changes or a point moves.
+			bool changed = inPoints.SliceCount!=points.Count;
+			for (int i=0; i<points.Count && !changed; i++)
+				changed = !inPoints[i].Equals(points[i]);
+			if (changed) {
 				
 				points.Clear();
 				
@@ -214,9 +216,9 @@ namespace ObjFile
 					points.Add(p);
 				}
 				
-				CreateIndexes();
-				
-				isInit = true;
+				// An empty path has no lengths to index and no point to give.
+				isInit = points.Count > 0;
+				if (isInit) CreateIndexes();
 			}
 			
 			
@@ -224,8 +226,8 @@ namespace ObjFile
 
 			
 				// Position is clamped to 0..1 and scaled by the total length; output updates only
-				// when the position changes.
-				if (inPos[0]!=prevPos && isInit) {
+				// when the position or the path changes.
+				if ((inPos[0]!=prevPos || changed) && isInit) {
 					prevPos = inPos[0];
 					if (prevPos<0) prevPos = 0;
 					if (prevPos>1) prevPos = 1;

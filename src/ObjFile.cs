@@ -89,11 +89,13 @@ namespace ObjFile
         /// </summary>
         private void LoadObj()
         {
-            // Clearing first keeps repeated loads from appending duplicate groups.
+            // A missing file keeps the previous data; clearing first keeps repeated loads from
+            // appending duplicate groups.
+            if (!File.Exists(fileName)) return;
             objMeshDataList.Clear();
 
-            FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            BinaryReader bReader = new BinaryReader(fileStream, System.Text.Encoding.ASCII);
+            using FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using BinaryReader bReader = new BinaryReader(fileStream, System.Text.Encoding.ASCII);
 
 			
 			List<Vector3> vertices = new List<Vector3>();
@@ -195,7 +197,7 @@ namespace ObjFile
 					do
 					{
 						// Advances the outer loop index too, so the outer for resumes on the line
-						// after the "#" terminator.
+						// after the "#" terminator, or ends with the file's last line.
 						i++;
 						data2 = split[i].TrimStart('\n');
 						
@@ -206,8 +208,8 @@ namespace ObjFile
 							smoothName = data2.Substring(2);
 							
 							// A new "s " line closes the range of faces gathered since the
-							// previous one; nothing is emitted before the first face.
-							if(data2int>0)
+							// previous one; nothing is emitted when no face came between them.
+							if(data2int>data2intStart)
 							{
 								AttributeRange attrRange = new AttributeRange();
 					
@@ -292,7 +294,7 @@ namespace ObjFile
 							data2int++;
 						}
 					}
-					while (!data2.StartsWith("#"));
+					while (!data2.StartsWith("#") && i < split.Length-1);
 					
 					// Emits the last range for faces after the final "s " line, or for the whole
 					// group if it had none.
@@ -370,7 +372,7 @@ namespace ObjFile
 			
 			
 			// Loads lazily if nothing has been loaded yet, e.g. a file name set before a device
-			// existed.
+			// existed; with no file the mesh is empty.
 			if (objMeshDataList.Count==0) {
 				LoadObj();
 			}

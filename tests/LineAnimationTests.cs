@@ -24,5 +24,21 @@ namespace ObjFile.Tests
 				Assert.Equal(0f, point.Z);
 			}
 		}
+
+		[Fact]
+		public void MovedPointsAreFollowedAndNoPointsAreTaken()
+		{
+			PluginHost host = new PluginHost(typeof(LineAnimation));
+			host.Set("Points", new Vector3(0, 0, 0), new Vector3(2, 0, 0));
+			host.Set("Position", 0.5f);
+			host.Evaluate();
+
+			host.Set("Points", new Vector3(0, 0, 0), new Vector3(0, 4, 0));
+			host.Evaluate();
+			Assert.Equal(new Vector3(0, 2, 0), host.GetPin<Vector3>("CurrentPoint")[0]);
+
+			host.Set<Vector3>("Points");
+			host.Evaluate();
+		}
 	}
 }

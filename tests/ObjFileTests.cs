@@ -60,6 +60,25 @@ namespace ObjFile.Tests
 		}
 
 		[Fact]
+		public void LastGroupWithoutFacesLineEndsAtTheFilesEnd()
+		{
+			SlimDX.Direct3D9.Mesh mesh = Meshes.Get(Load(TwoGroups.Replace("# 1 faces\n", "")));
+
+			Assert.Equal(new[] { 0, 1, 2, 0, 2, 3, 4, 5, 6 }, Meshes.Indices(mesh));
+		}
+
+		[Fact]
+		public void NoFileGivesAnEmptyMeshOnLoadAndOnCreation()
+		{
+			PluginHost host = new PluginHost(typeof(ObjFile));
+			Assert.Equal(0, Meshes.Get(host).FaceCount);
+
+			host.Set("Load", true);
+			host.Evaluate();
+			Assert.Equal(0, Meshes.Get(host).FaceCount);
+		}
+
+		[Fact]
 		public void AnotherFileOnTheFilePinGivesItsMesh()
 		{
 			PluginHost host = Load(TwoGroups);
