@@ -107,9 +107,9 @@ namespace ObjFile
 			// Running totals of positions, uvs and normals from earlier groups; OBJ indices are
 			// global across the file, so these are subtracted to make them local to the current
 			// group.
-			int totalVertices2 = 0;
-			int totalUvs2 = 0;
-			int totalNrms2 = 0;
+			int totalVertices = 0;
+			int totalUvs = 0;
+			int totalNrms = 0;
 
 
             // The whole file is read into one string; the length cast to Int32 limits the file
@@ -158,8 +158,8 @@ namespace ObjFile
 					string data2 = "";
 					
 					
-					int data2int = 0;
-					int data2intStart = 0;
+					int faceCount = 0;
+					int rangeFaceStart = 0;
 					
 					string smoothName = "";
 					int currentFaceShift = 0;
@@ -169,20 +169,20 @@ namespace ObjFile
 					// Records which list is largest (0 positions, 1 uvs, 2 normals); that
 					// element's index then decides the slot each face corner is written to, so
 					// each slot holds one combination.
-					int vnCorrect = 0;
+					int largestList = 0;
 					
 					if (uvs.Count > size)
 					{
 						size = uvs.Count;
-						vnCorrect = 1;
+						largestList = 1;
 					}
 					
 					if (normals.Count > size)
 					{
 						size = normals.Count;
-						vnCorrect = 2;
+						largestList = 2;
 					}
-					int[] totals = { totalVertices2, totalUvs2, totalNrms2 };
+					int[] totals = { totalVertices, totalUvs, totalNrms };
 					
 					
 					// Pre-sizes the per-group lists so face corners can be stored by index in any
@@ -209,20 +209,20 @@ namespace ObjFile
 							
 							// A new "s " line closes the range of faces gathered since the
 							// previous one; nothing is emitted when no face came between them.
-							if(data2int>data2intStart)
+							if(faceCount>rangeFaceStart)
 							{
 								AttributeRange attrRange = new AttributeRange();
 					
-								attrRange.FaceCount    = data2int-data2intStart;
-								attrRange.FaceStart    = data2intStart;
+								attrRange.FaceCount    = faceCount-rangeFaceStart;
+								attrRange.FaceStart    = rangeFaceStart;
 								attrRange.VertexCount  = attrRange.FaceCount*3;
 								// VertexStart is the first index of the range's first face, e.g.
-								// data2intStart 4 reads indices[12].
-								attrRange.VertexStart  = objMeshData.indices[data2intStart*3];
+								// rangeFaceStart 4 reads indices[12].
+								attrRange.VertexStart  = objMeshData.indices[rangeFaceStart*3];
 								objMeshData.attrTable.Add(attrRange);
 							}
 							//smoothstart
-							data2intStart = data2int;
+							rangeFaceStart = faceCount;
 						}
 						else if (data2.StartsWith("f "))
 						{
@@ -241,81 +241,81 @@ namespace ObjFile
 							// OBJ indices are 1-based, hence the -1; the totals shift them into
 							// this group's local range. Each corner's index is the slot it is
 							// written to below: the '/' field of the largest list (v/vt/vn).
-							objMeshData.indices.Add(Convert.ToInt32(tris1[vnCorrect]) - 1 - totals[vnCorrect]);
-							objMeshData.indices.Add(Convert.ToInt32(tris2[vnCorrect]) - 1 - totals[vnCorrect]);
-							objMeshData.indices.Add(Convert.ToInt32(tris3[vnCorrect]) - 1 - totals[vnCorrect]);
+							objMeshData.indices.Add(Convert.ToInt32(tris1[largestList]) - 1 - totals[largestList]);
+							objMeshData.indices.Add(Convert.ToInt32(tris2[largestList]) - 1 - totals[largestList]);
+							objMeshData.indices.Add(Convert.ToInt32(tris3[largestList]) - 1 - totals[largestList]);
 							
-							switch (vnCorrect)
+							switch (largestList)
 							{
 								case 0:
-									objMeshData.vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices2] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices2] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices2] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices2];
+									objMeshData.vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices];
 									
-									objMeshData.texc[Convert.ToInt32(tris1[0]) - 1 - totalVertices2] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris2[0]) - 1 - totalVertices2] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris3[0]) - 1 - totalVertices2] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs2];
+									objMeshData.texc[Convert.ToInt32(tris1[0]) - 1 - totalVertices] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris2[0]) - 1 - totalVertices] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris3[0]) - 1 - totalVertices] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs];
 									
-									objMeshData.normals[Convert.ToInt32(tris1[0]) - 1 - totalVertices2] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris2[0]) - 1 - totalVertices2] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris3[0]) - 1 - totalVertices2] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2];
+									objMeshData.normals[Convert.ToInt32(tris1[0]) - 1 - totalVertices] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris2[0]) - 1 - totalVertices] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris3[0]) - 1 - totalVertices] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms];
 									break;
 									
 								case 1:
-									objMeshData.vertices[Convert.ToInt32(tris1[1]) - 1 - totalUvs2] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris2[1]) - 1 - totalUvs2] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris3[1]) - 1 - totalUvs2] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices2];
+									objMeshData.vertices[Convert.ToInt32(tris1[1]) - 1 - totalUvs] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris2[1]) - 1 - totalUvs] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris3[1]) - 1 - totalUvs] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices];
 									
-									objMeshData.texc[Convert.ToInt32(tris1[1]) - 1 - totalUvs2] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris2[1]) - 1 - totalUvs2] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris3[1]) - 1 - totalUvs2] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs2];
+									objMeshData.texc[Convert.ToInt32(tris1[1]) - 1 - totalUvs] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris2[1]) - 1 - totalUvs] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris3[1]) - 1 - totalUvs] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs];
 									
-									objMeshData.normals[Convert.ToInt32(tris1[1]) - 1 - totalUvs2] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris2[1]) - 1 - totalUvs2] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris3[1]) - 1 - totalUvs2] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2];
+									objMeshData.normals[Convert.ToInt32(tris1[1]) - 1 - totalUvs] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris2[1]) - 1 - totalUvs] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris3[1]) - 1 - totalUvs] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms];
 									break;
 									
 								case 2:
-									objMeshData.vertices[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices2];
-									objMeshData.vertices[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices2];
+									objMeshData.vertices[Convert.ToInt32(tris1[2]) - 1 - totalNrms] = vertices[Convert.ToInt32(tris1[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris2[2]) - 1 - totalNrms] = vertices[Convert.ToInt32(tris2[0]) - 1 - totalVertices];
+									objMeshData.vertices[Convert.ToInt32(tris3[2]) - 1 - totalNrms] = vertices[Convert.ToInt32(tris3[0]) - 1 - totalVertices];
 									
-									objMeshData.texc[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs2];
-									objMeshData.texc[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs2];
+									objMeshData.texc[Convert.ToInt32(tris1[2]) - 1 - totalNrms] = uvs[Convert.ToInt32(tris1[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris2[2]) - 1 - totalNrms] = uvs[Convert.ToInt32(tris2[1]) - 1 - totalUvs];
+									objMeshData.texc[Convert.ToInt32(tris3[2]) - 1 - totalNrms] = uvs[Convert.ToInt32(tris3[1]) - 1 - totalUvs];
 									
-									objMeshData.normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms2];
-									objMeshData.normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms2];
+									objMeshData.normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms] = normals[Convert.ToInt32(tris1[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms] = normals[Convert.ToInt32(tris2[2]) - 1 - totalNrms];
+									objMeshData.normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms] = normals[Convert.ToInt32(tris3[2]) - 1 - totalNrms];
 									break;
 							}
 							// Counts faces in this group; it is the face index for the attribute
 							// ranges.
-							data2int++;
+							faceCount++;
 						}
 					}
 					while (!data2.StartsWith("#") && i < split.Length-1);
 					
 					// Emits the last range for faces after the final "s " line, or for the whole
 					// group if it had none.
-					if (data2intStart<data2int)
+					if (rangeFaceStart<faceCount)
 					{
 						AttributeRange attrRange = new AttributeRange();
 					
-						attrRange.FaceCount    = data2int-data2intStart;
-						attrRange.FaceStart    = data2intStart;
+						attrRange.FaceCount    = faceCount-rangeFaceStart;
+						attrRange.FaceStart    = rangeFaceStart;
 						attrRange.VertexCount  = attrRange.FaceCount*3;
-						attrRange.VertexStart  = objMeshData.indices[data2intStart*3];
+						attrRange.VertexStart  = objMeshData.indices[rangeFaceStart*3];
 						objMeshData.attrTable.Add(attrRange);
 					}
 					
 					
 					// The source lists are cleared below, so their counts become the offsets for
 					// the next group's indices.
-					totalVertices2 += vertices.Count;
-					totalNrms2 += normals.Count;
+					totalVertices += vertices.Count;
+					totalNrms += normals.Count;
 					
-					totalUvs2 += uvs.Count;
+					totalUvs += uvs.Count;
 					
 					vertices.Clear();
 					normals.Clear();
