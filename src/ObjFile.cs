@@ -102,7 +102,6 @@ namespace ObjFile
 			List<Vector2> uvs      = new List<Vector2>();
 			List<Vector3> normals  = new List<Vector3>();
 			
-			List<int> attrTable = new List<int>();
 
 			// Running totals of positions, uvs and normals from earlier groups; OBJ indices are
 			// global across the file, so these are subtracted to make them local to the current
@@ -161,8 +160,6 @@ namespace ObjFile
 					int faceCount = 0;
 					int rangeFaceStart = 0;
 					
-					string smoothName = "";
-					int currentFaceShift = 0;
 					
 					//all sizes
 					int size = vertices.Count;
@@ -205,7 +202,6 @@ namespace ObjFile
 						//smooth
 						if (data2.StartsWith("s "))
 						{
-							smoothName = data2.Substring(2);
 							
 							// A new "s " line closes the range of faces gathered since the
 							// previous one; nothing is emitted when no face came between them.
@@ -329,9 +325,6 @@ namespace ObjFile
 			
 
 			
-			bReader.Close();
-			fileStream.Close();
-			fileStream.Dispose();
 			// Makes the base class rebuild the mesh from the freshly filled objMeshDataList.
 			Reinitialize();
 
@@ -403,7 +396,6 @@ namespace ObjFile
 				
 				
 				int thisVertexStart = 0;
-				int thisIndexStart  = 0;
 				int thisFaceStart   = 0;
 				
 				
@@ -452,7 +444,6 @@ namespace ObjFile
                     
                     
                     thisVertexStart += objMeshData.vertices.Count;
-                    thisIndexStart += objMeshData.indices.Count;
                     
                     thisFaceStart += objMeshData.indices.Count/3;
 				}
