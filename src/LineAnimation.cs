@@ -94,7 +94,7 @@ namespace ObjFile
 			
 			indexes.Clear();
 			
-			float inde = (float)lens.Count / (float)packs;
+			float inde = (float)lens.Count / packs;
 			
 			for (int i=0; i<packs; i++)
 			{
@@ -137,8 +137,7 @@ namespace ObjFile
 		/// give 1; val at or under lens[0] gives 0.
 		/// </summary>
 		int GetIndexByValue(float val) {
-			int res = 0;
-			int minDist = res;
+			int minDist = 0;
 			for (int i=0; i<lens.Count; i++) {
 				float ll = lens[i];
 				
