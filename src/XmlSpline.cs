@@ -76,7 +76,7 @@ namespace ObjFile
 				{
 					XmlSplineData.XmlSplineDataKnot knot = xmSplineData.knots[i];
 					pointsOut[i] = knot.point;
-					pointTypesOut[i] = (int)knot.type;
+					pointTypesOut[i] = knot.type;
 					
 					// The last knot is paired with itself, giving it zero added length so its
 					// total equals the previous one.
